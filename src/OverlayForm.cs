@@ -25,6 +25,7 @@ namespace MoonshineWatermark
         static extern bool SetLayeredWindowAttributes(IntPtr hwnd, uint crKey, byte bAlpha, uint dwFlags);
 
         private WmConfig _cfg;
+        private bool _reshown;
 
         public OverlayForm(WmConfig cfg)
         {
@@ -124,6 +125,9 @@ namespace MoonshineWatermark
 
         protected override void OnShown(EventArgs e)
         {
+            // Mono raises Shown again from the Show() below; the hide/show runs once.
+            if (_reshown) return;
+            _reshown = true;
             base.OnShown(e);
             Hide(); Show();
         }
