@@ -28,7 +28,7 @@ namespace MoonshineWatermark
 
             AddLabel("文字内容（可多行）", ref y);
             // The text box also previews the chosen font and colour.
-            _txtText = new TextBox { Multiline = true, Height = 56, Left = 110, Width = 280, Top = y };
+            _txtText = new TextBox { Multiline = true, AcceptsReturn = true, Height = 56, Left = 110, Width = 280, Top = y };
             _txtText.Text = cfg.Text;
             _txtText.KeyDown += delegate(object s, KeyEventArgs e)
             {
@@ -131,8 +131,8 @@ namespace MoonshineWatermark
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            // 文本框获得焦点时，回车不触发 AcceptButton
-            if ((keyData & Keys.KeyCode) == Keys.Return && ActiveControl == _txtText) return true;
+            // 文本框获得焦点时，回车交给文本框的 KeyDown 换行，不触发 AcceptButton
+            if ((keyData & Keys.KeyCode) == Keys.Return && ActiveControl == _txtText) return false;
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
