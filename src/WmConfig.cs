@@ -98,10 +98,10 @@ namespace MoonshineWatermark
         }
 
         /// <summary>
-        /// Newlines become %0A so multi-line Text fits on one INI line; CR is dropped because Lines
-        /// treats LF alone as a break.
+        /// '%' becomes %25 first so a literal escape sequence survives. Line breaks (CRLF, lone CR
+        /// or LF, as Lines reads them) become %0A so multi-line Text fits on one INI line.
         /// </summary>
-        private static string Escape(string s) { return s.Replace("=", "%3D").Replace("\n", "%0A").Replace("\r", ""); }
-        private static string Unescape(string s) { return s.Replace("%3D", "=").Replace("%0A", "\n"); }
+        private static string Escape(string s) { return s.Replace("%", "%25").Replace("=", "%3D").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "%0A"); }
+        private static string Unescape(string s) { return s.Replace("%3D", "=").Replace("%0A", "\n").Replace("%25", "%"); }
     }
 }
