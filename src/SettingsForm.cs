@@ -123,9 +123,12 @@ namespace MoonshineWatermark
             string font = _cboFont.SelectedItem != null ? _cboFont.SelectedItem.ToString() : "Microsoft YaHei";
             float size = (float)_numSize.Value;
             // Any failure to build the chosen font falls back to the default family at the same
-            // size.
+            // size. The previous preview font is then disposed, but not the dialog's own font,
+            // which the text box shows until the first preview.
+            Font old = _txtText.Font;
             try { _txtText.Font = new Font(font, size, FontStyle.Regular, GraphicsUnit.Pixel); }
             catch { _txtText.Font = new Font("Microsoft YaHei", size, FontStyle.Regular, GraphicsUnit.Pixel); }
+            if (old != Font) old.Dispose();
             _txtText.ForeColor = Color.FromArgb((int)_numR.Value, (int)_numG.Value, (int)_numB.Value);
         }
 
