@@ -49,15 +49,15 @@ namespace MoonshineWatermark
             Controls.Add(_cboFont);
             Controls.Add(new Label { Text = "字号", Left = 300, Top = y + 3, Width = 40 });
             // Size 6 to 72 in pixels, one decimal.
-            _numSize = Num(350, y, 6, 72, (decimal)(float)cfg.FontSize, 1);
+            _numSize = Num(350, y, 6, 72, (decimal)cfg.FontSize, 1);
             _cboFont.SelectedIndexChanged += delegate { UpdateTextPreview(); };
             _numSize.ValueChanged += delegate { UpdateTextPreview(); };
             y += 30;
 
             AddLabel("字色 RGB", ref y);
-            _numR = Num(110, y, 0, 255, (decimal)cfg.R, 0);
-            _numG = Num(160, y, 0, 255, (decimal)cfg.G, 0);
-            _numB = Num(210, y, 0, 255, (decimal)cfg.B, 0);
+            _numR = Num(110, y, 0, 255, cfg.R, 0);
+            _numG = Num(160, y, 0, 255, cfg.G, 0);
+            _numB = Num(210, y, 0, 255, cfg.B, 0);
             _pnlColor = new Panel { Left = 270, Width = 50, Height = 22, Top = y, BorderStyle = BorderStyle.FixedSingle };
             Controls.Add(_pnlColor);
             // UpdateColorPreview also refreshes the text preview, so the font list and size box
@@ -70,21 +70,21 @@ namespace MoonshineWatermark
 
             AddLabel("不透明度 (%)", ref y);
             // Two decimals keep values like the 0.8 default, in percent.
-            _numOpacity = Num(110, y, 0, 100, (decimal)(double)cfg.OpacityPct, 2);
+            _numOpacity = Num(110, y, 0, 100, (decimal)cfg.OpacityPct, 2);
             Controls.Add(new Label { Text = "默认 0.80", Left = 200, Top = y + 3, ForeColor = Color.Gray });
             y += 30;
 
             AddLabel("横向间距 px", ref y);
-            _numH = Num(110, y, 20, 2000, (decimal)cfg.HSpacing, 0);
+            _numH = Num(110, y, 20, 2000, cfg.HSpacing, 0);
             y += 28;
 
             AddLabel("纵向间距 px", ref y);
-            _numV = Num(110, y, 20, 2000, (decimal)cfg.VSpacing, 0);
+            _numV = Num(110, y, 20, 2000, cfg.VSpacing, 0);
             y += 28;
 
             AddLabel("倾斜角度 (°)", ref y);
             // Same −90..90 range that Load clamps to.
-            _numAngle = Num(110, y, -90, 90, (decimal)(double)cfg.Angle, 1);
+            _numAngle = Num(110, y, -90, 90, (decimal)cfg.Angle, 1);
             y += 36;
 
             Button btnOk = new Button { Text = "保存并应用", Left = 180, Width = 100, Top = y };
