@@ -40,8 +40,7 @@ namespace MoonshineWatermark
 
             AddLabel("字体", ref y);
             _cboFont = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Left = 110, Width = 180, Top = y };
-            System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection();
-            foreach (FontFamily ff in ifc.Families) _cboFont.Items.Add(ff.Name);
+            foreach (FontFamily ff in new System.Drawing.Text.InstalledFontCollection().Families) _cboFont.Items.Add(ff.Name);
             // The list holds only installed families. A saved font that isn't installed leaves no
             // selection, so the first family is picked. This assumes at least one font exists.
             _cboFont.SelectedItem = cfg.FontName;

@@ -64,8 +64,7 @@ namespace MoonshineWatermark
             WmConfig c = new WmConfig();
             // With no file, the defaults above are used as they are.
             if (!File.Exists(ConfigPath)) return c;
-            string[] lines = File.ReadAllLines(ConfigPath);
-            foreach (string line in lines)
+            foreach (string line in File.ReadAllLines(ConfigPath))
             {
                 int idx = line.IndexOf('=');
                 // Lines without '=' or starting with '=' are skipped. Only the first '=' splits,
