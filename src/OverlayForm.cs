@@ -69,8 +69,8 @@ namespace MoonshineWatermark
 
         private void ApplyLayerAlpha()
         {
-            double o = Math.Max(0, Math.Min(100, _cfg.OpacityPct)) / 100.0;
-            byte alpha = (byte)Math.Round(o * 255.0);
+            double opacity = Math.Max(0, Math.Min(100, _cfg.OpacityPct)) / 100.0;
+            byte alpha = (byte)Math.Round(opacity * 255.0);
             uint key = (uint)ColorTranslator.ToWin32(Color.Magenta);
             // Both flags go in one call because it sets the window's whole layered state; passing
             // only LWA_ALPHA would drop the colour key. Example: 50 gives 0.5 × 255 = 127.5,
@@ -104,14 +104,14 @@ namespace MoonshineWatermark
                 float lineH = f.GetHeight(g) * 1.15f;
                 float blockH = lineH * lines.Length;
                 float cx = Width / 2f, cy = Height / 2f;
-                // 范围需覆盖旋转后的对角：取最大对角线的一半 + 余量，确保 ±R 范围内无遗漏
-                float R = (float)Math.Sqrt((double)Width * Width + (double)Height * Height) / 2f + 240;
+                // 范围需覆盖旋转后的对角：取最大对角线的一半 + 余量，确保 ±radius 范围内无遗漏
+                float radius = (float)Math.Sqrt((double)Width * Width + (double)Height * Height) / 2f + 240;
                 g.TranslateTransform(cx, cy);
                 g.RotateTransform((float)_cfg.Angle);
 
-                for (float y = -R; y <= R; y += _cfg.VSpacing)
+                for (float y = -radius; y <= radius; y += _cfg.VSpacing)
                 {
-                    for (float x = -R; x <= R; x += _cfg.HSpacing)
+                    for (float x = -radius; x <= radius; x += _cfg.HSpacing)
                     {
                         for (int i = 0; i < lines.Length; i++)
                         {
